@@ -142,6 +142,10 @@ namespace ScadaBase.AcquireDrive
                         LinkData cmd = GetControlCommand(factorIndex, value);
                         Logger?.Detail(CurrentDevice.Config.Name, AcquireAction.CTL, DataFlowDir.Send, true, cmd.ToString());
                         CurrentLink.Send(cmd);
+                        if (!NeedControlReply)
+                        {
+                            response.Invoke(ControlResult.Success);
+                        }
                     }
                     else
                     {

@@ -11,7 +11,7 @@ namespace ScadaBase.Link
         /// <summary>
         /// 构造函数
         /// </summary>
-        public SendPacket(string sender, AcquireAction action, LinkData data, long sendTime, long waitTime)
+        public SendPacket(string sender, AcquireAction action, LinkData data, long sendTime, long waitTime = 0)
         {
             // The constructor stores its arguments as given; SendTime and WaitTime are in ticks,
             // the same unit CompareTo orders by.

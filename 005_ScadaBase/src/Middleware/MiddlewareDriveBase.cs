@@ -1,5 +1,4 @@
 using ScadaBase.AcquireDev;
-using ScadaBase.EnumDefine;
 using ScadaBase.Interact;
 using ScadaBase.Log;
 using ScadaBase.UploadDev;

@@ -347,8 +347,9 @@ namespace DlmsDrive.Tools
             ret.AddValue(b5);
             ret.AddValue(b6);
             ret.AddValue(b7);
-            // The attribute index is fixed at 2.
+            // The attribute index is fixed at 2, with no access selection.
             ret.AddValue(0x02);
+            ret.AddValue(0x00);
             byte[] ret2 = LlcLayer.GetFrame(ret.ToBytes());
             return HdlcLayer.GetFrame(TargetAddrBytes, SourceAddrBytes, HdlcLayer.NextIFrame(), ret2);
         }

@@ -1,6 +1,6 @@
 namespace ScadaBase.Tools.Code;
 
-public class ConvertCode
+public static class ConvertCode
 {
     /// <summary>
     /// Input with spaces is read as hex byte tokens such as "0A 1B". Without spaces it is read in
@@ -34,7 +34,7 @@ public class ConvertCode
     /// <summary>
     /// With len -1 all bytes are printed. A null array gives the literal text "null".
     /// </summary>
-    public static string ByteArrayToString(byte[] data, int len = -1, string divider = " ")
+    public static string ByteArrayToString(this byte[] data, int len = -1, string divider = " ")
     {
         if (data == null)
         {
@@ -59,7 +59,7 @@ public class ConvertCode
     /// <summary>
     /// Expects the fixed layout yyyyMMddHHmmss, at least 14 digits.
     /// </summary>
-    public static DateTime StringToDateTime(string str)
+    public static DateTime StringToDateTime(this string str)
     {
         return new DateTime(
             int.Parse(str.Substring(0, 4)), int.Parse(str.Substring(4, 2)), int.Parse(str.Substring(6, 2)),

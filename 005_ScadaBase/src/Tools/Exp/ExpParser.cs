@@ -618,7 +618,7 @@ public class ExpParser
                         ulong bitResult = (ulong)(paras[0]);
                         int left1Count = (64 - (int)paras[1] - 1);
                         ulong left1 = bitResult << left1Count;
-                        int right0Count = 64 - (int)paras[2];
+                        int right0Count = left1Count + (int)paras[2];
                         ulong bitValue = (ulong)(left1 >> right0Count);
 
                         stack.Push(bitValue.ToString());

@@ -615,7 +615,7 @@ namespace ScadaBase.Tools.PLC
     /// <summary>
     /// 验证
     /// </summary>
-    public class Validator
+    public static class Validator
     {
         /// <summary>
         /// A plain decimal with an optional minus sign. Exponents, a leading '+' and a bare ".5"
@@ -640,7 +640,7 @@ namespace ScadaBase.Tools.PLC
         /// <summary>
         /// 是否整数或小数
         /// </summary>
-        public static bool IsNumber(string str)
+        public static bool IsNumber(this string str)
         {
             return NumberReg.IsMatch(str);
         }
@@ -666,7 +666,7 @@ namespace ScadaBase.Tools.PLC
         /// <summary>
         /// 是通道类型是否合适
         /// </summary>
-        public static bool IsNumber(string str, string channelType)
+        public static bool IsNumber(this string str, string channelType)
         {
             try
             {

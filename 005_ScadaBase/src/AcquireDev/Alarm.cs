@@ -1,0 +1,9 @@
+namespace ScadaBase.AcquireDev
+{
+    /// <summary>
+    /// 报警
+    /// </summary>
+    public class Alarm
+    {
+    }
+}

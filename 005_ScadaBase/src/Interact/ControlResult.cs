@@ -1,0 +1,15 @@
+namespace ScadaBase.Interact
+{
+    /// <summary>
+    /// 控制结果
+    /// </summary>
+    public enum ControlResult
+    {
+        Success,
+        Timeout,
+        Invalid,
+        Unable,
+        RecvFail,
+        IllegalData
+    }
+}
