@@ -42,10 +42,10 @@ namespace Scada.Tests
             meter.Registers["0108"] = "77";
             var (drive, device) = Start(meter, false, false, "0100", "0108");
 
-            Assert.True(Run.Until(drive, () => device.Factors[1].OriginValue == "77"));
+            Assert.True(Run.Until(drive.Acquire, () => device.Factors[1].OriginValue == "77"));
             Assert.Equal("4321", device.Factors[0].OriginValue);
             meter.Registers["0100"] = "1234";
-            Assert.True(Run.Until(drive, () => device.Factors[0].OriginValue == "1234"));
+            Assert.True(Run.Until(drive.Acquire, () => device.Factors[0].OriginValue == "1234"));
             Assert.Equal(DeviceState.Normal, device.State);
         }
 
@@ -56,9 +56,9 @@ namespace Scada.Tests
             meter.Registers["1.0.1.8.0.255"] = "123";
             var (drive, device) = Start(meter, true, false, "1.0.1.8.0.255");
 
-            Assert.True(Run.Until(drive, () => device.Factors[0].OriginValue == "123"));
+            Assert.True(Run.Until(drive.Acquire, () => device.Factors[0].OriginValue == "123"));
             meter.Registers["1.0.1.8.0.255"] = "124";
-            Assert.True(Run.Until(drive, () => device.Factors[0].OriginValue == "124"));
+            Assert.True(Run.Until(drive.Acquire, () => device.Factors[0].OriginValue == "124"));
         }
 
         [Fact]
@@ -68,9 +68,9 @@ namespace Scada.Tests
             meter.Registers["0100"] = "1";
             var (drive, device) = Start(meter, false, false, "0100", "0200");
 
-            Assert.True(Run.Until(drive, () => device.State == DeviceState.CommunicationWithAutoReduceInterval));
+            Assert.True(Run.Until(drive.Acquire, () => device.State == DeviceState.CommunicationWithAutoReduceInterval));
             meter.Registers["0200"] = "2";
-            Assert.True(Run.Until(drive, () => device.Factors[1].OriginValue == "2"));
+            Assert.True(Run.Until(drive.Acquire, () => device.Factors[1].OriginValue == "2"));
         }
 
         [Fact]
@@ -82,7 +82,7 @@ namespace Scada.Tests
             meter.Registers["0100"] = "4321";
             var (drive, device) = Start(meter, false, true, "0100");
 
-            Assert.True(Run.Until(drive, () => device.Factors[0].OriginValue == "4321"));
+            Assert.True(Run.Until(drive.Acquire, () => device.Factors[0].OriginValue == "4321"));
             Assert.Equal(new[] { "300", "9600" }, meter.Bauds.Take(2));
         }
     }

@@ -24,13 +24,13 @@ namespace Scada.Tests
             station.Values[2] = 7f;
             var (drive, device) = Start(station, Run.Factor("a", "addr", "1"), Run.Factor("b", "addr", "2"));
 
-            Assert.True(Run.Until(drive, () => device.Factors[1].OriginValue == "7"));
+            Assert.True(Run.Until(drive.Acquire, () => device.Factors[1].OriginValue == "7"));
             Assert.Equal("12.5", device.Factors[0].OriginValue);
             Assert.Equal("20", device.Factors[0].InnerData);
             ControlResult? result = null;
             drive.Control(1, "3.25", r => result = r);
             Assert.Equal(ControlResult.Success, result);
-            Assert.True(Run.Until(drive, () => device.Factors[1].OriginValue == "3.25"));
+            Assert.True(Run.Until(drive.Acquire, () => device.Factors[1].OriginValue == "3.25"));
         }
 
         [Fact]

@@ -1,5 +1,4 @@
 using ScadaBase.AcquireDev;
-using ScadaBase.AcquireDrive;
 
 namespace Scada.Tests
 {
@@ -29,14 +28,14 @@ namespace Scada.Tests
         }
 
         /// <summary>
-        /// 每5毫秒采集一次，直到条件成立或超时
+        /// 每5毫秒执行一次（采集或上传），直到条件成立或超时
         /// </summary>
-        public static bool Until(AcquireDriveBase drive, Func<bool> done, int milliseconds = 5000)
+        public static bool Until(Action step, Func<bool> done, int milliseconds = 5000)
         {
             DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
             while (DateTime.Now < end)
             {
-                drive.Acquire();
+                step();
                 if (done())
                 {
                     return true;
