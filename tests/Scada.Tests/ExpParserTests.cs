@@ -22,10 +22,83 @@ namespace Scada.Tests
             Assert.Equal(expected, ExpParser.Calculate(exp));
         }
 
-        [Fact]
-        public void CalculateGivesNullForAMissingOperand()
+        [Theory]
+        [InlineData("7%4-10/4", "0.5")]
+        [InlineData("3>=3", "1")]
+        [InlineData("2<=1", "0")]
+        [InlineData("2==2.0", "0")]
+        [InlineData("true!=0", "1")]
+        [InlineData("!(1||0)", "0")]
+        [InlineData("6&3", "2")]
+        [InlineData("6|3", "7")]
+        [InlineData("6^|3", "5")]
+        [InlineData("1<<4>>2", "4")]
+        [InlineData("~0", "-1")]
+        [InlineData("0xFF+1", "256")]
+        [InlineData("abs(-2)+min(4,2,8)+avg(1,2,3)+sum(1,2)", "9")]
+        [InlineData("3.14159f2", "3.14")]
+        public void CalculateHandlesComparisonsLogicBitwiseHexAndFunctions(string exp, string expected)
         {
-            Assert.Null(ExpParser.Calculate("1+"));
+            Assert.Equal(expected, ExpParser.Calculate(exp));
+        }
+
+        [Theory]
+        [InlineData("bit(0x0f,3,0)", "15")]
+        [InlineData("bit(0xff,7,0)", "255")]
+        [InlineData("bit(0xf0,5,4)", "3")]
+        [InlineData("bit(0x8000,15,15)", "1")]
+        public void BitTakesTheBitsFromHighDownToLow(string exp, string expected)
+        {
+            Assert.Equal(expected, ExpParser.Calculate(exp));
+        }
+
+        [Theory]
+        [InlineData("1+")]
+        [InlineData("(1+2")]
+        [InlineData("1)+(2")]
+        [InlineData("")]
+        [InlineData("2&&1")]
+        [InlineData("max()")]
+        [InlineData("bit(1,2)")]
+        [InlineData("1+x")]
+        public void CalculateGivesNullForABadExpression(string exp)
+        {
+            Assert.Null(ExpParser.Calculate(exp));
+        }
+
+        [Fact]
+        public void ExpValidChecksTheShorthandBracesAndVariables()
+        {
+            var vars = new Dictionary<string, string> { ["a"] = "", ["b"] = "" };
+
+            Assert.True(ExpHelper.ExpValid("*0.1", vars));
+            Assert.False(ExpHelper.ExpValid("*x", vars));
+            Assert.True(ExpHelper.ExpValid("{a}*2+{b}", vars));
+            Assert.True(ExpHelper.ExpValid("{a}*{2+1}", vars));
+            Assert.False(ExpHelper.ExpValid("{a}}*2", vars));
+            Assert.False(ExpHelper.ExpValid("{a}*{2+}", vars));
+            Assert.False(ExpHelper.ExpValid("{a}*", vars));
+        }
+
+        [Fact]
+        public void ExpVariablesListsTheKnownNamesOrThis()
+        {
+            var vars = new Dictionary<string, string> { ["a"] = "", ["b"] = "" };
+
+            Assert.Equal(new[] { "a", "b" }, ExpHelper.ExpVariables("{a}+{b}*{c}", vars));
+            Assert.Equal(new[] { "this" }, ExpHelper.ExpVariables("+5", vars));
+        }
+
+        [Fact]
+        public void ReplaceVariableAndCalcExpValueUseValuesAndBracedSubExpressions()
+        {
+            var values = new Dictionary<string, string> { ["a"] = "3" };
+
+            Assert.Equal("3*2", ExpHelper.ReplaceVariable("{a}*2", values));
+            Assert.Equal("3*3", ExpHelper.ReplaceVariable("{1+2}*{a}", values));
+            Assert.Null(ExpHelper.ReplaceVariable("{a}}", values));
+            Assert.Equal("9", ExpHelper.CalcExpValue("{1+2}*{a}", values));
+            Assert.Null(ExpHelper.CalcExpValue("{1+}*{a}", values));
         }
     }
 }
