@@ -44,7 +44,7 @@ namespace DeviceStubs
             if (control == 0x93 || control == 0x53)
             {
                 // SNRM 或 DISC
-                replies.Add(HdlcLayer.GetFrame(src, dest, 0x73, null));
+                replies.Add(HdlcLayer.GetFrame(src, dest, 0x73, null!));
             }
             else if ((control & 0x01) == 0)
             {
