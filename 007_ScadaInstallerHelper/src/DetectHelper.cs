@@ -22,6 +22,7 @@ namespace ScadaInstallerHelper
                 return false;
             }
             object obj = key.GetValue("Path");
+            key.Close();
             if (obj == null)
             {
                 return false;

@@ -29,6 +29,7 @@ namespace ScadaInstallerHelper
             {
                 key.SetValue("FirstUse", DateTime.Now.Ticks);
             }
+            key.Close();
         }
 
         /// <summary>
@@ -43,6 +44,7 @@ namespace ScadaInstallerHelper
                 // The key and FirstUse are kept. An empty Path is what IsInstalled reads as
                 // uninstalled.
                 key.SetValue("Path", "");
+                key.Close();
             }
         }
 
@@ -53,8 +55,10 @@ namespace ScadaInstallerHelper
         public static string GetInstallDir()
         {
             RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ScadaSystem", false);
-            // Convert.ToString turns a missing Path value into an empty string.
-            return System.Convert.ToString(key.GetValue("Path"));
+            // Convert.ToString turns a missing key or Path value into an empty string.
+            string path = System.Convert.ToString(key?.GetValue("Path"));
+            key?.Close();
+            return path;
         }
     }
 }

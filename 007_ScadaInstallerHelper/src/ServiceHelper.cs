@@ -72,6 +72,7 @@ namespace ScadaInstallerHelper
 
             string result = p.StandardOutput.ReadToEnd();
             string error = p.StandardError.ReadToEnd();
+            p.Close();
 
             // sc output is appended to service_log.txt in the working directory. True means only
             // that sc.exe was run, not that the service was created.
@@ -127,6 +128,7 @@ namespace ScadaInstallerHelper
                 p.StartInfo.CreateNoWindow = true;
                 p.Start();
                 p.WaitForExit();
+                p.Close();
             }
         }
     }

@@ -30,6 +30,8 @@ namespace Scada.Tests
 
             public bool? EndCycleWithError;
 
+            public bool Throw;
+
             public QuickDrive(bool needControlReply = true)
             {
                 NeedControlReply = needControlReply;
@@ -56,6 +58,10 @@ namespace Scada.Tests
             protected override void HandleAcquireResult(LinkData recv, bool noReply)
             {
                 Results.Add((recv.BytesData, noReply));
+                if (Throw)
+                {
+                    throw new InvalidOperationException();
+                }
                 if (EndCycleWithError != null)
                 {
                     CycleCompleted(EndCycleWithError.Value);
@@ -190,6 +196,20 @@ namespace Scada.Tests
 
             Assert.Equal(DeviceState.NoReply, device.State);
             Assert.All(drive.Results, r => Assert.True(r.NoReply));
+        }
+
+        [Fact]
+        public void QuickFreesTheLinkForTheNextPollWhenAResultHandlerThrows()
+        {
+            var drive = new QuickDrive { Throw = true };
+            var link = new TestLink();
+            drive.Initialize(null!, link, Run.NewDevice("d", 0, 10000, 0));
+            Assert.True(Run.Until(drive.Acquire, () => link.Sent.Count == 1));
+
+            link.Receive(0, 0, 0, 0);
+
+            Assert.True(Run.Until(drive.Acquire, () => link.Sent.Count == 2));
+            Assert.Single(drive.Results);
         }
 
         [Theory]

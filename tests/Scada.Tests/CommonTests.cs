@@ -99,6 +99,14 @@ namespace Scada.Tests
         }
 
         [Fact]
+        public void SetContentPassesOnAFailedWrite()
+        {
+            string file = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "a.txt");
+
+            Assert.ThrowsAny<IOException>(() => FileHelper.SetContent(file, new List<string> { "a" }));
+        }
+
+        [Fact]
         public void IdCreatorMakesSixCharactersStartingWithALetter()
         {
             Assert.Matches(new Regex("^[a-z][a-z0-9]{5}$"), IdCreator.Create());

@@ -52,8 +52,10 @@ namespace Scada.Tests
         [InlineData("BCD8", "45", "45")]
         [InlineData("BCD16", "1234", "12 34")]
         [InlineData("BCD32", "1234567", "01 23 45 67")]
+        [InlineData("BCD32", "-1234567", "81 23 45 67")]
         [InlineData("BIT", "1", "01")]
         [InlineData("CONT", "12AB", "12 AB")]
+        [InlineData("ASCII1032", "ABC", "42 41 00 43")]
         public void ValueToBytesWritesWhatBytesToValueReads(string channelType, string value, string hex)
         {
             byte[] bytes = ByteNumberConvert.ValueToBytes(channelType, value);
@@ -80,9 +82,10 @@ namespace Scada.Tests
         }
 
         [Fact]
-        public void ValueToBytesGivesNullForAnUnknownType()
+        public void ValueToBytesGivesNullForAnUnknownTypeOrTextLongerThanItsLayout()
         {
-            Assert.Null(ByteNumberConvert.ValueToBytes("ASCII10", "AB"));
+            Assert.Null(ByteNumberConvert.ValueToBytes("WORD", "1"));
+            Assert.Null(ByteNumberConvert.ValueToBytes("ASCII10", "ABC"));
         }
 
         [Fact]

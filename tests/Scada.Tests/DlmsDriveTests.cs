@@ -62,6 +62,27 @@ namespace Scada.Tests
         }
 
         [Fact]
+        public void EachMeterIsAddressedWithItsOwnAddressesAfterAnotherIsInitialized()
+        {
+            var (first, firstLink) = (new AcquireDrives.DlmsDrive(), new TestLink());
+            var (second, secondLink) = (new AcquireDrives.DlmsDrive(), new TestLink());
+            foreach (var (drive, link, addr) in new[] { (first, firstLink, "5"), (second, secondLink, "9") })
+            {
+                var device = Run.NewDevice("meter" + addr, 10, 40, 50, Run.Factor("a", "snAddr", "0100"));
+                device.Config.SetMore("transferProtocol", "false");
+                device.Config.SetMore("targetAddr", addr);
+                drive.Initialize(null!, link, device);
+            }
+
+            Assert.True(Run.Until(first.Acquire, () => firstLink.Sent.Count > 0));
+            Assert.True(Run.Until(second.Acquire, () => secondLink.Sent.Count > 0));
+
+            // 单字节HDLC地址为 地址<<1|1
+            Assert.Equal(0x0B, firstLink.Sent[0][3]);
+            Assert.Equal(0x13, secondLink.Sent[0][3]);
+        }
+
+        [Fact]
         public void ARegisterTheMeterLacksFailsTheCycleAndTheNextCycleStartsAgain()
         {
             var meter = new DlmsMeterLink();

@@ -17,6 +17,7 @@ namespace Scada.Tests
         [InlineData("bit(0xf0,7,4)", "15")]
         [InlineData("2e3", "2000")]
         [InlineData("-sqrt(4)", "-2")]
+        [InlineData("--5", "5")]
         public void CalculateFollowsOperatorPrecedence(string exp, string expected)
         {
             Assert.Equal(expected, ExpParser.Calculate(exp));

@@ -49,6 +49,32 @@ namespace Scada.Tests
         }
 
         [Fact]
+        public void AReconnectDropsThePartialFrameOfTheOldConnection()
+        {
+            var link = new TestLink();
+            var (drive, device) = Start(link, Run.Factor("a", "addr", "2"));
+            byte[] frame = { 0x68, 0x12, 0, 0, 0, 0, 0x0D, 0x01, 0x14, 0x00, 0x01, 0x00, 0x02, 0x00, 0x00, 0x00, 0x00, 0x50, 0x40, 0x00 };
+
+            link.Receive(frame[..7]);
+            link.Reconnect();
+            link.Receive(frame);
+
+            Assert.Equal("3.25", device.Factors[0].OriginValue);
+        }
+
+        [Fact]
+        public void AFrameForAnotherCommonAddressStillCountsTowardTheReceiveNumber()
+        {
+            var link = new TestLink();
+            var (drive, device) = Start(link, Run.Factor("a", "addr", "2"));
+
+            link.Receive(0x68, 0x12, 0, 0, 0, 0, 0x0D, 0x01, 0x14, 0x00, 0x02, 0x00, 0x02, 0x00, 0x00, 0x00, 0x00, 0x50, 0x40, 0x00);
+            link.Receive(0x68, 0x12, 0, 0, 0, 0, 0x0D, 0x01, 0x14, 0x00, 0x01, 0x00, 0x02, 0x00, 0x00, 0x00, 0x00, 0x50, 0x40, 0x00);
+
+            Assert.Equal(new byte[] { 0x68, 0x04, 0x01, 0x00, 0x04, 0x00 }, Assert.Single(link.Sent));
+        }
+
+        [Fact]
         public void EachMonitorObjectTypeLandsInItsFactor()
         {
             var link = new TestLink();

@@ -22,7 +22,9 @@ namespace Scada.Tests
             public int Cleared;
             public List<(List<string> Keys, List<string> Values, List<DateTime> Times)> Inserts { get; } = new List<(List<string>, List<string>, List<DateTime>)>();
 
-            protected override void Open() => Connected = CanConnect;
+            public bool OpenThrows;
+
+            protected override void Open() => Connected = OpenThrows ? throw new IOException("no database") : CanConnect;
             protected override void Close() => Connected = false;
             protected override void CreateTableStructure() { }
             protected override void InsertTableData(List<string> keys, List<string> values, List<DateTime> times) => Inserts.Add((keys, values, times));
@@ -106,6 +108,24 @@ namespace Scada.Tests
             Assert.Equal(new[] { "1" }, store.Inserts[0].Values);
             Assert.Equal(device.Factors[0].DataTime.StringToDateTime(), Assert.Single(store.Inserts[0].Times));
             Assert.Equal(new[] { "Pump.b" }, store.Inserts[1].Keys);
+        }
+
+        [Fact]
+        public void AnInitializeErrorIsLoggedAndTheStoreStaysOff()
+        {
+            var device = Pump();
+            device.Factors[0].OriginValue = "1";
+            var logger = new TestLogger();
+            var store = new ChangeStore { OpenThrows = true };
+            store.SetConfig(new StoreConfig { Name = "change" });
+            store.SetLogger(logger);
+            store.SetDevices(new List<Device> { device });
+
+            store.Initialize();
+            store.Store();
+
+            Assert.Equal("no database", Assert.Single(logger.Lines));
+            Assert.Empty(store.Inserts);
         }
 
         [Fact]

@@ -26,6 +26,14 @@ namespace Scada.Tests
             return true;
         }
 
+        public void Reconnect()
+        {
+            foreach (var callback in ReconnectCallbacks)
+            {
+                callback();
+            }
+        }
+
         public void Receive(params byte[] data)
         {
             foreach (var handler in DataReceivedHandlers)

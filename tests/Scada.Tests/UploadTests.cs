@@ -20,10 +20,15 @@ namespace Scada.Tests
         private class ChangeUpload : ChangeTriggerUploadDriveBase
         {
             public List<string> Uploaded { get; } = new List<string>();
+            public bool Throw;
 
             protected override LinkData GetUploadData(List<UploadFactor> uploadFactors, List<Factor> deviceFactors)
             {
                 Uploaded.Add(string.Join(",", deviceFactors.Select(f => f.Key + "=" + f.TransferValue)));
+                if (Throw)
+                {
+                    throw new InvalidOperationException();
+                }
                 return new LinkData(new byte[] { 0x01 });
             }
 
@@ -34,6 +39,7 @@ namespace Scada.Tests
         {
             public List<(byte[]? Data, bool NoReply)> Results { get; } = new List<(byte[]?, bool)>();
             public List<byte[]> Commands { get; } = new List<byte[]>();
+            public bool Throw;
 
             protected override void GetUploadCommand(out LinkData cmd, out bool needReply)
             {
@@ -41,7 +47,14 @@ namespace Scada.Tests
                 needReply = true;
             }
 
-            protected override void HandleUploadResult(LinkData recv, bool noReply) => Results.Add((recv.BytesData, noReply));
+            protected override void HandleUploadResult(LinkData recv, bool noReply)
+            {
+                if (Throw)
+                {
+                    throw new InvalidOperationException();
+                }
+                Results.Add((recv.BytesData, noReply));
+            }
             protected override void HandleControlCommand(LinkData recv) => Commands.Add(recv.BytesData!);
         }
 
@@ -62,8 +75,18 @@ namespace Scada.Tests
                 needReply = false;
             }
 
+            public List<byte[]> Commands { get; } = new List<byte[]>();
+
             protected override void HandleUploadResult(LinkData recv, bool noReply) { }
-            protected override void HandleControlCommand(LinkData recv) { }
+
+            protected override void HandleControlCommand(LinkData recv)
+            {
+                if (recv.BytesData![0] == 0xEE)
+                {
+                    throw new InvalidOperationException();
+                }
+                Commands.Add(recv.BytesData);
+            }
         }
 
         private static UploadService Service(int uploadInterval, int recvWaitTime, Device? device = null)
@@ -127,6 +150,25 @@ namespace Scada.Tests
         }
 
         [Fact]
+        public void ChangeTriggerSendsTheValuesAgainAfterAFailedUpload()
+        {
+            var device = Run.NewDevice("dev", 0, 0, 0, Run.Factor("a"));
+            device.Factors[0].OriginValue = "1";
+            var service = Service(0, 0, device);
+            var drive = new ChangeUpload { Throw = true };
+            var link = new TestLink();
+            Start(drive, link, service);
+
+            drive.Upload();
+            Assert.Equal(DeviceState.DataError, service.State);
+            drive.Throw = false;
+            drive.Upload();
+
+            Assert.Equal(new[] { "dev.a=1", "dev.a=1" }, drive.Uploaded);
+            Assert.Single(link.Sent);
+        }
+
+        [Fact]
         public void ConditionTriggerTakesTheReplyAfterRecvWaitTime()
         {
             var drive = new ConditionUpload();
@@ -158,6 +200,16 @@ namespace Scada.Tests
         }
 
         [Fact]
+        public void ConditionTriggerFreesTheLinkWhenTheResultHandlerThrows()
+        {
+            var drive = new ConditionUpload { Throw = true };
+            var link = new TestLink();
+            Start(drive, link, Service(0, 20));
+
+            Assert.True(Run.Until(drive.Upload, () => link.Sent.Count == 2));
+        }
+
+        [Fact]
         public void ConditionTriggerTakesDataWhileIdleAsAControlCommand()
         {
             var drive = new ConditionUpload();
@@ -184,6 +236,19 @@ namespace Scada.Tests
             Assert.True(Run.Until(drive.Upload, () => link.Sent.Count(p => p[0] == 0x30) == 2));
 
             Assert.Equal(new[] { "1", "2" }, drive.Changed);
+        }
+
+        [Fact]
+        public void ConditionTriggerExDropsAControlCommandWhoseHandlerThrows()
+        {
+            var drive = new ConditionUploadEx();
+            var link = new TestLink();
+            Start(drive, link, Service(60000, 0));
+
+            link.Receive(0xEE);
+            link.Receive(0x42);
+
+            Assert.Equal(new byte[] { 0x42 }, Assert.Single(drive.Commands));
         }
     }
 }

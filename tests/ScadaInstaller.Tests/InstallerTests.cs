@@ -137,6 +137,7 @@ namespace ScadaInstaller.Tests
             Assert.Equal("错误命令 : Unknown", ex.Message);
             Assert.True(File.Exists(Path.Combine(installDir, "install_dir")));
             Assert.False(DetectHelper.IsInstalled());
+            Assert.Equal("", RegHelper.GetInstallDir());
         }
 
         [Fact]

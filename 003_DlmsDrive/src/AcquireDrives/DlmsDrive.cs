@@ -33,8 +33,8 @@ namespace AcquireDrives
 
         protected override void InitializeOther()
         {
-            // These are set through the type, so they are static members and every DlmsDrive in
-            // the process sees the addresses of the one initialized last.
+            // These are static members of DlmsHelper, so GetAcquireCommand and HandleAcquireResult
+            // set this meter's addresses again before each frame is built or checked.
             DlmsHelper.SourceAddr = SourceAddr;
             DlmsHelper.TargetAddr = TargetAddr;
             CurrentAcquireState = AcquireState.Start;
@@ -51,6 +51,8 @@ namespace AcquireDrives
         {
             byte[] sendBytes = null;
             bool replyAfterSend = true;
+            DlmsHelper.SourceAddr = SourceAddr;
+            DlmsHelper.TargetAddr = TargetAddr;
 
             switch (CurrentAcquireState)
             {
@@ -110,6 +112,8 @@ namespace AcquireDrives
 
         protected override void HandleAcquireResult(LinkData recv, bool noReply)
         {
+            DlmsHelper.SourceAddr = SourceAddr;
+            DlmsHelper.TargetAddr = TargetAddr;
             if (CurrentAcquireState == AcquireState.Start)
             {
                 //发送完成

@@ -65,12 +65,14 @@ namespace AcquireDrives
         }
 
         /// <summary>
-        /// A new connection restarts the sequence numbers from zero and sends STARTDT again.
+        /// A new connection restarts the sequence numbers from zero, drops the bytes of a partial
+        /// frame from the old connection and sends STARTDT again.
         /// </summary>
         private void LinkReconnect()
         {
             SendNo = 0;
             RecvNo = 0;
+            RemainBytes = null;
             SendState = "Start";
         }
 
@@ -140,13 +142,12 @@ namespace AcquireDrives
 
         /// <summary>
         /// Checks the value against the factor's dataType first. An unknown dataType builds no
-        /// ASDU, sends nothing, and never calls response.
+        /// ASDU, sends nothing, and answers Unable.
         /// </summary>
         public override void Control(int factorIndex, string value, Action<ControlResult> response)
         {
             Factor factor = this.CurrentDevice.Factors[factorIndex];
-            // Here addr defaults to 1, while InitializeConfig uses 0.
-            var addr = (int)factor.Config.GetMore("addr", 1);
+            var addr = (int)factor.Config.GetMore("addr", 0);
             var dataType = (string)factor.Config.GetMore("dataType", "floatValue");
             
             if (dataType == "singlePoint")
@@ -270,6 +271,10 @@ namespace AcquireDrives
                 this.CurrentLink.Send(new LinkData(frame));
                 response(ControlResult.Success);
             }
+            else
+            {
+                response(ControlResult.Unable);
+            }
         }
 
         protected override void HandleReceivedData(LinkData recv)
@@ -331,9 +336,11 @@ namespace AcquireDrives
                             // cause read from them is passed on as the factor's InnerData.
                             var factorLen = BitConverter.ToUInt16(RemainBytes, 8);
                             var slaveAddr = BitConverter.ToUInt16(RemainBytes, 10);
+                            // Every I-frame counts toward the receive number, whatever its
+                            // common address.
+                            RecvNo += 2;
                             if (slaveAddr == this.SlaveAddr)
                             {
-                                RecvNo += 2;
                                 if (type is 0x64) // 召唤命令
                                 {
                                     // Cause 7 is activation confirm and 10 is activation

@@ -494,8 +494,12 @@ namespace ScadaBase.AcquireDrive
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Logger?.Detail(CurrentDevice.Config.Name, CurrentAction, DataFlowDir.Recv, false, "Handle received data error: " + ex.Message);
+                CurrentAction = AcquireAction.NON;
+                CurrentLink.IsIdle = true;
+                CurrentData = new LinkData();
             }
 
             HandlingReceivedData = false;

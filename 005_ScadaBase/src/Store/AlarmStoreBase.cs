@@ -87,8 +87,9 @@ public abstract class AlarmStoreBase
         {
             IsReady = InitializeStore();
         }
-        catch
+        catch (Exception ex)
         {
+            Logger?.StoreLog(Config.Name, false, ex.Message);
         }
     }
 
@@ -167,9 +168,9 @@ public abstract class AlarmStoreBase
         get
         {
             var timeStamp = TicksToTimestamp(DateTime.Now.Ticks);
-            if (timeStamp == prevTimestamp)
+            if (timeStamp <= prevTimestamp)
             {
-                timeStamp += 1;
+                timeStamp = prevTimestamp + 1;
             }
             prevTimestamp = timeStamp;
             return timeStamp;

@@ -193,6 +193,8 @@ namespace ScadaBase.Store
             {
                 if (Config != null)
                     Logger?.StoreLog(Config.Name, false, ex.Message);
+                if (Connected)
+                    Close();
                 // -1 means the count could not be read, either because there was no connection or
                 // because an exception occurred.
                 return -1;
@@ -225,6 +227,8 @@ namespace ScadaBase.Store
             {
                 if (Config != null)
                     Logger?.StoreLog(Config.Name, false, ex.Message);
+                if (Connected)
+                    Close();
                 return "";
             }
         }
@@ -253,6 +257,8 @@ namespace ScadaBase.Store
             {
                 if (Config != null)
                     Logger?.StoreLog(Config.Name, false, ex.Message);
+                if (Connected)
+                    Close();
                 return "";
             }
         }

@@ -77,8 +77,9 @@ namespace ScadaBase.Store
             {
                 IsReady = InitializeStore();
             }
-            catch
+            catch (Exception ex)
             {
+                Logger?.StoreLog(Config.Name, false, ex.Message);
             }
         }
 

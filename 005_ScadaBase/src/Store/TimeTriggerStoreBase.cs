@@ -363,6 +363,8 @@ namespace ScadaBase.Store
             {
                 if (Config != null)
                     Logger?.StoreLog(Config.Name, false, ex.Message);
+                if (Connected)
+                    Close();
                 return -1;
             }
         }
@@ -384,6 +386,8 @@ namespace ScadaBase.Store
             {
                 if (Config != null)
                     Logger?.StoreLog(Config.Name, false, ex.Message);
+                if (Connected)
+                    Close();
                 return "";
             }
         }
@@ -405,6 +409,8 @@ namespace ScadaBase.Store
             {
                 if (Config != null)
                     Logger?.StoreLog(Config.Name, false, ex.Message);
+                if (Connected)
+                    Close();
                 return "";
             }
         }

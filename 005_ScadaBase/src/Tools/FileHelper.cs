@@ -25,7 +25,7 @@ namespace ScadaBase.Tools
 
             try
             {
-                StreamReader reader = new StreamReader(path, fileEncoding);
+                using StreamReader reader = new StreamReader(path, fileEncoding);
                 string text = reader.ReadToEnd();
                 reader.Close();
                 // Empty lines are dropped and "\r\n" counts as one break, so line numbers in the
@@ -48,8 +48,8 @@ namespace ScadaBase.Tools
                     fileEncoding = encoding;
                 }
 
-                // Overwrites the file; errors are swallowed, so a failed write is silent.
-                StreamWriter writer = new StreamWriter(path, false, fileEncoding);
+                // Overwrites the file; an error is passed on to the caller.
+                using StreamWriter writer = new StreamWriter(path, false, fileEncoding);
                 foreach (string line in lines)
                 {
                     writer.WriteLine(line);
@@ -58,6 +58,7 @@ namespace ScadaBase.Tools
             }
             catch
             {
+                throw;
             }
         }
 

@@ -89,8 +89,8 @@ namespace ScadaBase.UploadDrive
                     UploadFactor(changeFactors, changeDeviceFactors);
                 }
 
-                // Success is set even when nothing changed or the send was skipped inside
-                // UploadFactor, which catches its own errors.
+                // Success is set even when nothing changed or the data built was not
+                // successful; an error in UploadFactor is passed on and sets DataError.
                 CurrentUploadService.State = DeviceState.Success;
             }
             catch (Exception ex)
@@ -116,6 +116,13 @@ namespace ScadaBase.UploadDrive
             catch (Exception ex)
             {
                 Logger?.Detail(CurrentUploadService.Config.Name, AcquireAction.UPD, DataFlowDir.Send, false, $"Upload factor error: {ex.Message}");
+                // The values were not sent, so they are taken out of the history and count as
+                // changed again on the next cycle.
+                foreach (Factor factor in deviceFactors)
+                {
+                    HistoryValueDict.Remove(factor.Key);
+                }
+                throw;
             }
         }
 

@@ -188,8 +188,15 @@ namespace ScadaBase.UploadDrive
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Logger?.Detail(CurrentUploadService.Config.Name, CurrentAction, DataFlowDir.Recv, false, $"Handle received data error: {ex.Message}");
+                if (CurrentAction == AcquireAction.UPD)
+                {
+                    CurrentAction = AcquireAction.NON;
+                    CurrentLink.IsIdle = true;
+                }
+                CurrentData = new LinkData();
             }
             // Always reset, since the catch swallows all errors.
             HandlingReceivedData = false;

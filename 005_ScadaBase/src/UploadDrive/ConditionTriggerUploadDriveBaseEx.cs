@@ -270,8 +270,15 @@ namespace ScadaBase.UploadDrive
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Logger?.Detail(CurrentUploadService.Config.Name, CurrentAction, DataFlowDir.Recv, false, $"Handle received data error: {ex.Message}");
+                if (CurrentAction == AcquireAction.UPD)
+                {
+                    CurrentAction = AcquireAction.NON;
+                    CurrentLink.IsIdle = true;
+                }
+                CurrentData = new LinkData();
             }
             // The flag is always cleared because the catch above swallows every exception.
             HandlingReceivedData = false;

@@ -86,7 +86,8 @@ public static class ConvertCode
     }
 
     /// <summary>
-    /// Returns the packed digits big-endian in 1, 2 or 4 bytes. Any other size returns null.
+    /// Returns the packed digits big-endian in 1, 2 or 4 bytes. Any other size returns null. With
+    /// 4 bytes a negative number is packed from its magnitude with the sign in the top bit.
     /// </summary>
     public static byte[] DecToHex(int num, int bytes)
     {
@@ -101,7 +102,7 @@ public static class ConvertCode
         }
         else if (bytes == 4)
         {
-            var hex = DecToHex(num);
+            var hex = num < 0 ? -DecToHex(-num) : DecToHex(num);
             var negative = hex < 0;
             if (hex < 0)
             {
@@ -111,7 +112,7 @@ public static class ConvertCode
             var head = value[3];
             if (negative)
             {
-                head = (byte)(head & 0x80);
+                head = (byte)(head | 0x80);
             }
             return new byte[] { head, value[2], value[1], value[0] };
         }

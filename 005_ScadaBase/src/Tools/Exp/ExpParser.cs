@@ -286,8 +286,8 @@ public class ExpParser
                         low.Push(opt);
                         continue;
                     }
-                    //比较
-                    if (opt.CompareTo(low.Peek()) > 0)//比栈顶运算符高
+                    //比较；前缀运算符还没有操作数，不能让栈顶同级的前缀运算符先出栈
+                    if (opt.CompareTo(low.Peek()) > 0 || opt.Type is OperatorType.PS or OperatorType.NS or OperatorType.NOT or OperatorType.INV)//比栈顶运算符高
                     {
                         low.Push(opt);
                         continue;

@@ -260,6 +260,24 @@ namespace ScadaBase.Tools.PLC
                     bytes = ConvertCode.StringToByteArray(value);
                     break;
             }
+            // ASCII07654321
+            if (channelType.StartsWith("ASCII"))
+            {
+                // The reverse of BytesToValue: wire byte i takes the character at the position
+                // its order character names. Shorter text is padded with zero bytes, which
+                // BytesToValue drops; longer text does not fit and returns null.
+                string order = channelType.Substring(5);
+                byte[] text = Encoding.ASCII.GetBytes(value);
+                if (text.Length <= order.Length)
+                {
+                    bytes = new byte[order.Length];
+                    for (int i = 0; i < order.Length; i++)
+                    {
+                        int index = OrderString.IndexOf(order[i]);
+                        bytes[i] = index < text.Length ? text[index] : (byte)0;
+                    }
+                }
+            }
             return bytes;
         }
 
