@@ -331,10 +331,10 @@ namespace AcquireDrives
                                 throw new FormatException($"Frame too short: {len}");
                             }
                             byte type = RemainBytes[6];
-                            byte SqNumber = RemainBytes[7];
+                            byte sqNumber = RemainBytes[7];
                             // Bytes 8–9 hold the cause of transmission and the zero byte; the
                             // cause read from them is passed on as the factor's InnerData.
-                            var factorLen = BitConverter.ToUInt16(RemainBytes, 8);
+                            var reason = BitConverter.ToUInt16(RemainBytes, 8);
                             var slaveAddr = BitConverter.ToUInt16(RemainBytes, 10);
                             // Every I-frame counts toward the receive number, whatever its
                             // common address.
@@ -346,7 +346,7 @@ namespace AcquireDrives
                                     // Cause 7 is activation confirm and 10 is activation
                                     // termination; other causes for this type are counted but not
                                     // acknowledged.
-                                    if (factorLen is 7) // 激活确认
+                                    if (reason is 7) // 激活确认
                                     {
                                         SendState = "Receive";
                                         this.CurrentDevice.State = DeviceState.Normal;
@@ -355,7 +355,7 @@ namespace AcquireDrives
                                         this.Logger?.Detail(this.CurrentDevice.Config.Name, AcquireAction.SendCommand, DataFlowDir.Send, true, frame.ByteArrayToString());
                                         this.CurrentLink.Send(new LinkData(frame));
                                     }
-                                    else if (factorLen is 10) // 激活终止
+                                    else if (reason is 10) // 激活终止
                                     {
                                         SendState = "ToActive";
                                         IntervalBegin = DateTime.Now.Ticks;
@@ -371,7 +371,7 @@ namespace AcquireDrives
                                     if (type is 0x01 or 0x03 or 0x09 or 0x0B or 0x0D) // 单点，双点，规一化，整数，浮点
                                     {
                                         SendState = "Receive";
-                                        Iec104Helper.GetSqNumber(SqNumber, out var SQ, out var number);
+                                        Iec104Helper.GetSqNumber(sqNumber, out var SQ, out var number);
                                         int index = 12;
                                         int elementSize = type is 0x01 or 0x03 ? 1 : (type is 0x0D ? 5 : 3);
                                         // SQ=0: each object carries its own address. SQ=1: one
@@ -394,7 +394,7 @@ namespace AcquireDrives
                                                 {
                                                     var value = RemainBytes[index];
                                                     index++;
-                                                    SetFactorValue(addr, value.ToString(), factorLen);
+                                                    SetFactorValue(addr, value.ToString(), reason);
                                                 }
                                                 else if (type is 0x09)
                                                 {
@@ -402,19 +402,19 @@ namespace AcquireDrives
                                                     // Skips the two value bytes and the quality byte;
                                                     // quality is not looked at.
                                                     index += 3;
-                                                    SetFactorValue(addr, value.ToString(), factorLen);
+                                                    SetFactorValue(addr, value.ToString(), reason);
                                                 }
                                                 else if (type is 0x0B)
                                                 {
                                                     var value = BitConverter.ToInt16(RemainBytes, index);
                                                     index += 3;
-                                                    SetFactorValue(addr, value.ToString(), factorLen);
+                                                    SetFactorValue(addr, value.ToString(), reason);
                                                 }
                                                 else if (type is 0x0D)
                                                 {
                                                     var value = BitConverter.ToSingle(RemainBytes, index);
                                                     index += 5;
-                                                    SetFactorValue(addr, value.ToString(), factorLen);
+                                                    SetFactorValue(addr, value.ToString(), reason);
                                                 }
                                             }
                                         }
@@ -430,25 +430,25 @@ namespace AcquireDrives
                                                     index++;
                                                     // With SQ=1 the address goes up by one for each
                                                     // element.
-                                                    SetFactorValue(addr + i, value.ToString(), factorLen);
+                                                    SetFactorValue(addr + i, value.ToString(), reason);
                                                 }
                                                 else if (type is 0x09)
                                                 {
                                                     var value = BitConverter.ToInt16(RemainBytes, index);
                                                     index += 3;
-                                                    SetFactorValue(addr + i, value.ToString(), factorLen);
+                                                    SetFactorValue(addr + i, value.ToString(), reason);
                                                 }
                                                 else if (type is 0x0B)
                                                 {
                                                     var value = BitConverter.ToInt16(RemainBytes, index);
                                                     index += 3;
-                                                    SetFactorValue(addr + i, value.ToString(), factorLen);
+                                                    SetFactorValue(addr + i, value.ToString(), reason);
                                                 }
                                                 else if (type is 0x0D)
                                                 {
                                                     var value = BitConverter.ToSingle(RemainBytes, index);
                                                     index += 5;
-                                                    SetFactorValue(addr + i, value.ToString(), factorLen);
+                                                    SetFactorValue(addr + i, value.ToString(), reason);
                                                 }
                                             }
                                         }

@@ -32,9 +32,9 @@ namespace QuickModbusRtuDrive.Tools
         /// <param name="startAddr">起始位</param>
         /// <param name="num">数量</param>
         /// <returns></returns>
-        public static byte[] ReadMultiRegisterTcp(byte unitID, int affairID, int startAddr, int num)
+        public static byte[] ReadMultiRegisterTcp(byte unitID, int transactionID, int startAddr, int num)
         {
-            return FormTcpCommand(unitID, affairID, ReadMultiRegister(startAddr, num));
+            return FormTcpCommand(unitID, transactionID, ReadMultiRegister(startAddr, num));
         }
 
         /// <summary>
@@ -92,9 +92,9 @@ namespace QuickModbusRtuDrive.Tools
         /// <param name="addr">地址</param>
         /// <param name="values">值    两个字节组成</param>
         /// <returns></returns>
-        public static byte[] WriteOneRegisterTcp(byte unitID, int affairID, int addr, params byte[] values)
+        public static byte[] WriteOneRegisterTcp(byte unitID, int transactionID, int addr, params byte[] values)
         {
-            return FormTcpCommand(unitID, affairID, WriteOneRegister(addr, values));
+            return FormTcpCommand(unitID, transactionID, WriteOneRegister(addr, values));
         }
 
         /// <summary>
@@ -152,9 +152,9 @@ namespace QuickModbusRtuDrive.Tools
         /// <param name="startAddr">起始位地址</param>
         /// <param name="regNum">寄存器个数</param>
         /// <param name="values">要写入的内容按照两个字节一个寄存器顺序</param>
-        public static byte[] WriteMultiRegisterTcp(byte unitID, int affairID, int startAddr, int regNum, params byte[] values)
+        public static byte[] WriteMultiRegisterTcp(byte unitID, int transactionID, int startAddr, int regNum, params byte[] values)
         {
-            return FormTcpCommand(unitID, affairID, WriteMultiRegister(startAddr, regNum, values));
+            return FormTcpCommand(unitID, transactionID, WriteMultiRegister(startAddr, regNum, values));
         }
 
         /// <summary>
@@ -221,9 +221,9 @@ namespace QuickModbusRtuDrive.Tools
         /// <param name="startAddr">起始位</param>
         /// <param name="num">数量</param>
         /// <returns></returns>
-        public static byte[] ReadMultiCoilTcp(byte unitID, int affairID, int startAddr, int num)
+        public static byte[] ReadMultiCoilTcp(byte unitID, int transactionID, int startAddr, int num)
         {
-            return FormTcpCommand(unitID, affairID, ReadMultiCoil(startAddr, num));
+            return FormTcpCommand(unitID, transactionID, ReadMultiCoil(startAddr, num));
         }
 
         /// <summary>
@@ -278,9 +278,9 @@ namespace QuickModbusRtuDrive.Tools
         /// <param name="startAddr">起始位</param>
         /// <param name="num">数量</param>
         /// <returns></returns>
-        public static byte[] ReadMultiDiscreteTcp(byte unitID, int affairID, int startAddr, int num)
+        public static byte[] ReadMultiDiscreteTcp(byte unitID, int transactionID, int startAddr, int num)
         {
-            return FormTcpCommand(unitID, affairID, ReadMultiDiscrete(startAddr, num));
+            return FormTcpCommand(unitID, transactionID, ReadMultiDiscrete(startAddr, num));
         }
 
         /// <summary>
@@ -335,9 +335,9 @@ namespace QuickModbusRtuDrive.Tools
         /// <param name="addr">地址</param>
         /// <param name="value">值 只能是 true 或 false</param>
         /// <returns></returns>
-        public static byte[] WriteOneCoilTcp(byte unitID, int affairID, int addr, bool value)
+        public static byte[] WriteOneCoilTcp(byte unitID, int transactionID, int addr, bool value)
         {
-            return FormTcpCommand(unitID, affairID, WriteOneCoil(addr, value));
+            return FormTcpCommand(unitID, transactionID, WriteOneCoil(addr, value));
         }
 
         /// <summary>
@@ -392,9 +392,9 @@ namespace QuickModbusRtuDrive.Tools
         /// <param name="startAddr">起始位</param>
         /// <param name="num">数量</param>
         /// <returns></returns>
-        public static byte[] ReadInputRegisterTcp(byte unitID, int affairID, int startAddr, int num)
+        public static byte[] ReadInputRegisterTcp(byte unitID, int transactionID, int startAddr, int num)
         {
-            return FormTcpCommand(unitID, affairID, ReadInputRegister(startAddr, num));
+            return FormTcpCommand(unitID, transactionID, ReadInputRegister(startAddr, num));
         }
 
         /// <summary>
@@ -652,10 +652,10 @@ namespace QuickModbusRtuDrive.Tools
         /// 为核心组装 tcp 报文
         /// </summary>
         /// <param name="unitID">单元标识符 1字节</param>
-        /// <param name="affairID">事务处理标识 2字节</param>
+        /// <param name="transactionID">事务处理标识 2字节</param>
         /// <param name="core">核心</param>
         /// <returns></returns>
-        private static byte[] FormTcpCommand(byte unitID, int affairID, byte[] core)
+        private static byte[] FormTcpCommand(byte unitID, int transactionID, byte[] core)
         {
             // 计算报文长度
             int msgLen = core.Length + 1;
@@ -664,8 +664,8 @@ namespace QuickModbusRtuDrive.Tools
             // 先写MBAP 共7字节
             { 
             // 先写入事务处理标识 2字节
-            packet[0] = (byte)((affairID >> 8) & 0xFF);
-            packet[1] = (byte)(affairID & 0xFF);
+            packet[0] = (byte)((transactionID >> 8) & 0xFF);
+            packet[1] = (byte)(transactionID & 0xFF);
             // 协议标识  ={0,0}
             packet[2] = 0x00;
             packet[3] = 0x00;

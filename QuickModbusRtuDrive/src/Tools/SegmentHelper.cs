@@ -51,12 +51,12 @@ namespace QuickModbusRtuDrive.Tools
                     // 拿到起始位 ，数量  
                     CalcStartNum(segment, plcFactorConfigs, out int start, out int num);
                     // 组装内容体
-                    var cjList = ModbusHelper.ReadMultiRegisterRtu(machineAddr, start, num);
+                    var command = ModbusHelper.ReadMultiRegisterRtu(machineAddr, start, num);
                     // 生成请求分段命令
                     segmentCommands.Add(new SegmentCommand(
                         $"t4_{device.Config.Id}_{i}",
                         segment.Select(p => p.Index).ToArray(),
-                        cjList));
+                        command));
                     // name 中的后缀加1
                     i = i + 1;
                 }
@@ -67,12 +67,12 @@ namespace QuickModbusRtuDrive.Tools
                     // 拿到起始位 ，数量  
                     CalcStartNum(segment, plcFactorConfigs, out int start, out int num);
                     // 组装内容体
-                    var cjList = ModbusHelper.ReadInputRegisterRtu(machineAddr, start, num);
+                    var command = ModbusHelper.ReadInputRegisterRtu(machineAddr, start, num);
                     // 生成请求分段命令
                     segmentCommands.Add(new SegmentCommand(
                         $"t3_{device.Config.Id}_{i}",
                         segment.Select(p => p.Index).ToArray(),
-                        cjList));
+                        command));
                     // name 中的后缀加1
                     i = i + 1;
                 }
@@ -83,12 +83,12 @@ namespace QuickModbusRtuDrive.Tools
                     // 拿到起始位 ，数量  
                     CalcStartNum(segment, plcFactorConfigs, out int start, out int num);
                     // 组装内容体
-                    var cjList = ModbusHelper.ReadMultiCoilRtu(machineAddr, start, num);
+                    var command = ModbusHelper.ReadMultiCoilRtu(machineAddr, start, num);
                     // 生成请求分段命令
                     segmentCommands.Add(new SegmentCommand(
                         $"t0_{device.Config.Id}_{i}",
                         segment.Select(p => p.Index).ToArray(),
-                        cjList));
+                        command));
                     // name 中的后缀加1
                     i = i + 1;
                 }
@@ -99,12 +99,12 @@ namespace QuickModbusRtuDrive.Tools
                     // 拿到起始位 ，数量  
                     CalcStartNum(segment, plcFactorConfigs, out int start, out int num);
                     // 组装内容体
-                    var cjList = ModbusHelper.ReadMultiDiscreteRtu(machineAddr, start, num);
+                    var command = ModbusHelper.ReadMultiDiscreteRtu(machineAddr, start, num);
                     // 生成请求分段命令
                     segmentCommands.Add(new SegmentCommand(
                         $"t1_{device.Config.Id}_{i}",
                         segment.Select(p => p.Index).ToArray(),
-                        cjList));
+                        command));
                     // name 中的后缀加1
                     i = i + 1;
                 }
@@ -127,29 +127,29 @@ namespace QuickModbusRtuDrive.Tools
                     {
                         // An unrecognised storage format leaves the content empty, but the command
                         // is still added.
-                        byte[] cjContent = new byte[0];
+                        byte[] command = new byte[0];
 
                         // 根据因子存储格式  创建命令报文
                         switch (plcCfg.StorageFormat)
                         {
                             case "4":
-                                cjContent = ModbusHelper.ReadMultiRegisterRtu(machineAddr, plcCfg.StartAddr, plcCfg.AddrLength);
+                                command = ModbusHelper.ReadMultiRegisterRtu(machineAddr, plcCfg.StartAddr, plcCfg.AddrLength);
                                 break;
                             case "0":
-                                cjContent = ModbusHelper.ReadMultiCoilRtu(machineAddr, plcCfg.StartAddr, plcCfg.AddrLength);
+                                command = ModbusHelper.ReadMultiCoilRtu(machineAddr, plcCfg.StartAddr, plcCfg.AddrLength);
                                 break;
                             case "3":
-                                cjContent = ModbusHelper.ReadInputRegisterRtu(machineAddr, plcCfg.StartAddr, plcCfg.AddrLength);
+                                command = ModbusHelper.ReadInputRegisterRtu(machineAddr, plcCfg.StartAddr, plcCfg.AddrLength);
                                 break;
                             case "1":
-                                cjContent = ModbusHelper.ReadMultiDiscreteRtu(machineAddr, plcCfg.StartAddr, plcCfg.AddrLength);
+                                command = ModbusHelper.ReadMultiDiscreteRtu(machineAddr, plcCfg.StartAddr, plcCfg.AddrLength);
                                 break;
                         }
 
                         // The suffix is the factor's position, so suffixes skip the positions of
                         // write-only factors.
-                        var cjCmd = new SegmentCommand($"t{plcCfg.StorageFormat}_{device.Config.Id}_{i}", new int[] { i }, cjContent);
-                        list.Add(cjCmd);
+                        var segmentCommand = new SegmentCommand($"t{plcCfg.StorageFormat}_{device.Config.Id}_{i}", new int[] { i }, command);
+                        list.Add(segmentCommand);
                     }
                 }
                 return list;

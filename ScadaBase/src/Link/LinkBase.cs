@@ -188,11 +188,11 @@ namespace ScadaBase.Link
                 catch
                 {
                 }
-                foreach (var event1 in DataSentHandlers)
+                foreach (var handler in DataSentHandlers)
                 {
                     try
                     {
-                        event1(SendList[0]);
+                        handler(SendList[0]);
                     }
                     catch
                     {

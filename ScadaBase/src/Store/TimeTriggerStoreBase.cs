@@ -51,10 +51,10 @@ namespace ScadaBase.Store
                         string allPath = Locations.Get("lastStoreFile");
                         // When there is no saved file, the cached current time acts as the last
                         // store time.
-                        if (!File.Exists(@allPath))
+                        if (!File.Exists(allPath))
                             return TimeStamp;
 
-                        Dictionary<string, string> dict = GetStoreInfo(@allPath);
+                        Dictionary<string, string> dict = GetStoreInfo(allPath);
                         string key = Config == null ? "" : Config.Id;
                         if (dict.ContainsKey(key))
                             return long.Parse(dict[key]);
@@ -74,13 +74,13 @@ namespace ScadaBase.Store
                 try
                 {
                     string allPath = Locations.Get("lastStoreFile");
-                    Dictionary<string, string> dict = GetStoreInfo(@allPath);
+                    Dictionary<string, string> dict = GetStoreInfo(allPath);
                     string key = Config == null ? "" : Config.Id;
                     if (dict.ContainsKey(key))
                         dict[key] = latestStoreTime.ToString();
                     else
                         dict.Add(key, latestStoreTime.ToString());
-                    SetStoreInfo(@allPath, dict);
+                    SetStoreInfo(allPath, dict);
                 }
                 catch
                 {
@@ -609,21 +609,21 @@ namespace ScadaBase.Store
             try
             {
                 string allPath = Locations.Get("storeSolutionTables");
-                Dictionary<string, string> dict = GetStoreInfo(@allPath);
+                Dictionary<string, string> dict = GetStoreInfo(allPath);
                 string key = Config == null ? "" : Config.Id;
                 if (dict.ContainsKey(key))
                 {
-                    string oldrTables = dict[key];
+                    string oldTables = dict[key];
                     // The record is a comma-joined list of table names per store Id; a name is
                     // appended only if it is not already present.
-                    if (!oldrTables.Split(',').Contains(tableName))
+                    if (!oldTables.Split(',').Contains(tableName))
                     {
-                        dict[key] = oldrTables + "," + tableName;
+                        dict[key] = oldTables + "," + tableName;
                     }
                 }
                 else
                     dict.Add(key, tableName);
-                SetStoreInfo(@allPath, dict);
+                SetStoreInfo(allPath, dict);
             }
             catch
             {
@@ -637,7 +637,7 @@ namespace ScadaBase.Store
         private void RemoveTableRecord(List<string> tableNames)
         {
             string allPath = Locations.Get("storeSolutionTables");
-            Dictionary<string, string> dict = GetStoreInfo(@allPath);
+            Dictionary<string, string> dict = GetStoreInfo(allPath);
             string key = Config == null ? "" : Config.Id;
             if (dict.ContainsKey(key))
             {
@@ -649,7 +649,7 @@ namespace ScadaBase.Store
                     dict.Remove(key);
                 else
                     dict[key] = oldTables;
-                SetStoreInfo(@allPath, dict);
+                SetStoreInfo(allPath, dict);
             }
         }
 
@@ -659,7 +659,7 @@ namespace ScadaBase.Store
         private List<string> GetTableRecord()
         {
             string allPath = Locations.Get("storeSolutionTables");
-            Dictionary<string, string> dict = GetStoreInfo(@allPath);
+            Dictionary<string, string> dict = GetStoreInfo(allPath);
             string key = Config == null ? "" : Config.Id;
             if (dict.ContainsKey(key))
                 return new List<string>(dict[key].Split(","));
@@ -674,9 +674,9 @@ namespace ScadaBase.Store
         private Dictionary<string, string> GetStoreInfo(string file)
         {
             Dictionary<string, string> dict = new Dictionary<string, string>();
-            if (File.Exists(@file))
+            if (File.Exists(file))
             {
-                using (StreamReader sr = new StreamReader(@file))
+                using (StreamReader sr = new StreamReader(file))
                 {
                     while (!sr.EndOfStream)
                     {
@@ -704,7 +704,7 @@ namespace ScadaBase.Store
         private void SetStoreInfo(string file, Dictionary<string, string> dict)
         {
             // The whole file is rewritten each time, not appended to.
-            using (StreamWriter sw = new StreamWriter(@file))
+            using (StreamWriter sw = new StreamWriter(file))
             {
                 foreach (var v in dict)
                 {

@@ -209,8 +209,8 @@ namespace DlmsDrive.Tools
             }
 
             // The diagnostic value is six bytes in, behind two nested tag-and-length pairs.
-            byte value2 = aareData[index + 6];
-            switch (value2)
+            byte diagnostic = aareData[index + 6];
+            switch (diagnostic)
             {
                 case 0:
                     ret += ", none";
@@ -316,22 +316,22 @@ namespace DlmsDrive.Tools
             // The defaults fill parts missing from a three-part code: the first two become 1 and
             // 1, and the last becomes 0xFF. Inputs with other part counts keep all the defaults.
             // byte.Parse throws on values outside 0-255.
-            byte b1 = 1, b2 = 1, b4 = 0, b5 = 0, b6 = 0, b7 = 0xff;
+            byte groupA = 1, groupB = 1, groupC = 0, groupD = 0, groupE = 0, groupF = 0xff;
             string[] arrObis = obis.Split('.');
             if (arrObis.Length == 3)
             {
-                b4 = byte.Parse(arrObis[0]);
-                b5 = byte.Parse(arrObis[1]);
-                b6 = byte.Parse(arrObis[2]);
+                groupC = byte.Parse(arrObis[0]);
+                groupD = byte.Parse(arrObis[1]);
+                groupE = byte.Parse(arrObis[2]);
             }
             else if (arrObis.Length == 6)
             {
-                b1 = byte.Parse(arrObis[0]);
-                b2 = byte.Parse(arrObis[1]);
-                b4 = byte.Parse(arrObis[2]);
-                b5 = byte.Parse(arrObis[3]);
-                b6 = byte.Parse(arrObis[4]);
-                b7 = byte.Parse(arrObis[5]);
+                groupA = byte.Parse(arrObis[0]);
+                groupB = byte.Parse(arrObis[1]);
+                groupC = byte.Parse(arrObis[2]);
+                groupD = byte.Parse(arrObis[3]);
+                groupE = byte.Parse(arrObis[4]);
+                groupF = byte.Parse(arrObis[5]);
             }
 
             ByteBuffer ret = new ByteBuffer();
@@ -341,12 +341,12 @@ namespace DlmsDrive.Tools
             ret.AddValue(0x00);
             // The class id must fit in one byte, so values above 255 fail to parse.
             ret.AddValue(byte.Parse(classId));
-            ret.AddValue(b1);
-            ret.AddValue(b2);
-            ret.AddValue(b4);
-            ret.AddValue(b5);
-            ret.AddValue(b6);
-            ret.AddValue(b7);
+            ret.AddValue(groupA);
+            ret.AddValue(groupB);
+            ret.AddValue(groupC);
+            ret.AddValue(groupD);
+            ret.AddValue(groupE);
+            ret.AddValue(groupF);
             // The attribute index is fixed at 2, with no access selection.
             ret.AddValue(0x02);
             ret.AddValue(0x00);

@@ -257,12 +257,12 @@ namespace DlmsDrive.Tools
                 return;
             }
 
-            int lenn = targetAddr.Length + sourceAddr.Length;
+            int addrLength = targetAddr.Length + sourceAddr.Length;
             // The received control byte is stored for sequencing before any check on its content.
-            ReceiverFrame = data[3 + lenn];
-            if (data.Length == 7 + lenn)
+            ReceiverFrame = data[3 + addrLength];
+            if (data.Length == 7 + addrLength)
             {
-                controlByte = data[3 + lenn];
+                controlByte = data[3 + addrLength];
                 userData = null;
             }
             else
@@ -271,26 +271,26 @@ namespace DlmsDrive.Tools
                 {
                     // A first segment must begin with a response LLC header; otherwise no user
                     // data is returned.
-                    if (data[6 + lenn] != 0xe6 || data[7 + lenn] != 0xe7 || data[8 + lenn] != 0x00)
+                    if (data[6 + addrLength] != 0xe6 || data[7 + addrLength] != 0xe7 || data[8 + addrLength] != 0x00)
                     {
-                        controlByte = data[3 + lenn];
+                        controlByte = data[3 + addrLength];
                         userData = null;
                         return;
                     }
 
                     // Here controlByte returns the first payload byte, not the link control byte.
-                    controlByte = data[9 + lenn];
+                    controlByte = data[9 + addrLength];
                     // Drops the header, the three LLC bytes, the final checksum and the flag.
-                    userData = new byte[data.Length - 12 - lenn];
-                    Array.Copy(data, 9 + lenn, userData, 0, userData.Length);
+                    userData = new byte[data.Length - 12 - addrLength];
+                    Array.Copy(data, 9 + addrLength, userData, 0, userData.Length);
                 }
                 else
                 {
-                    controlByte = data[3 + lenn];
+                    controlByte = data[3 + addrLength];
                     // A follow-up segment has no LLC header, so the payload starts right after the
                     // header checksum.
-                    userData = new byte[data.Length - 9 - lenn];
-                    Array.Copy(data, 6 + lenn, userData, 0, userData.Length);
+                    userData = new byte[data.Length - 9 - addrLength];
+                    Array.Copy(data, 6 + addrLength, userData, 0, userData.Length);
                 }
             }
         }

@@ -14,43 +14,43 @@ namespace Iec104Drive.Tools
         /// </summary>
         public static byte[] GetAsdu(ushort slaveAddr, TypeIdentity typeId, bool successive, byte num, TransferReason reason, byte[] data)
         {
-            byte[] ads = BitConverter.GetBytes((ushort)slaveAddr);
+            byte[] addrBytes = BitConverter.GetBytes((ushort)slaveAddr);
             byte[] ret = new byte[6 + data.Length];
             ret[0] = (byte)typeId;
             // num must stay below 128; a larger count would spill into the SQ bit.
             ret[1] = (byte)(num + (successive ? 0x80 : 0));
             ret[2] = (byte)reason;
             ret[3] = 0; // Addr
-            ret[4] = ads[0];
-            ret[5] = ads[1];
+            ret[4] = addrBytes[0];
+            ret[5] = addrBytes[1];
             Array.Copy(data, 0, ret, 6, data.Length);
             return ret;
         }
         // length = 4 + ASDU.Length
         public static byte[] GetFrameI(ref ushort sendNo, ushort recvNo, byte[] ASDU)
         {
-            byte[] zr1 = BitConverter.GetBytes(sendNo);
-            byte[] zr2 = BitConverter.GetBytes(recvNo);
-            byte[] rr = new byte[6 + ASDU.Length];
-            rr[0] = 0x68;
+            byte[] sendNoBytes = BitConverter.GetBytes(sendNo);
+            byte[] recvNoBytes = BitConverter.GetBytes(recvNo);
+            byte[] frame = new byte[6 + ASDU.Length];
+            frame[0] = 0x68;
             // The length byte excludes the start byte and itself, so an ASDU over 247 bytes would
             // not fit in one byte.
-            rr[1] = (byte)(rr.Length - 2);
-            rr[2] = zr1[0];
-            rr[3] = zr1[1];
-            rr[4] = zr2[0];
-            rr[5] = zr2[1];
-            Array.Copy(ASDU, 0, rr, 6, ASDU.Length);
+            frame[1] = (byte)(frame.Length - 2);
+            frame[2] = sendNoBytes[0];
+            frame[3] = sendNoBytes[1];
+            frame[4] = recvNoBytes[0];
+            frame[5] = recvNoBytes[1];
+            Array.Copy(ASDU, 0, frame, 6, ASDU.Length);
             sendNo += 2;
-            return rr;
+            return frame;
         }
         /// <summary>
         /// Supervisory frame acknowledging everything up to recvNo; it carries no ASDU.
         /// </summary>
         public static byte[] GetFrameS(ushort recvNo)
         {
-            byte[] zr = BitConverter.GetBytes(recvNo);
-            return new byte[] { 0x68, 4, 0x01, 0, zr[0], zr[1] };
+            byte[] recvNoBytes = BitConverter.GetBytes(recvNo);
+            return new byte[] { 0x68, 4, 0x01, 0, recvNoBytes[0], recvNoBytes[1] };
         }
 
         /// <summary>

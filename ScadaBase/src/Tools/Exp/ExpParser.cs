@@ -248,11 +248,11 @@ public class ExpParser
     {
         Stack<object> syntax = new Stack<object>();
         Stack<object> temp = new Stack<object>();
-        Stack<Operator> low = new Stack<Operator>();
+        Stack<Operator> operators = new Stack<Operator>();
 
         // This is true when the last token was an operator or an open bracket. A following "+" or
         // "-" is then read as a sign and not as a binary operator.
-        bool compare = true;
+        bool afterOperator = true;
         for (int i = 0; i < segments.Count; ++i)
         {
             string seg = segments[i];
@@ -260,47 +260,47 @@ public class ExpParser
             {
                 // The second argument is true only after an operand or ")", which is what turns
                 // "-" into subtraction and not negation.
-                Operator opt = new Operator(seg, !compare);
-                compare = true;
+                Operator opt = new Operator(seg, !afterOperator);
+                afterOperator = true;
                 if (opt.Type == OperatorType.ERR)
                     break;
                 else if (opt.Type == OperatorType.LB) //左括号
-                    low.Push(new Operator(OperatorType.LB));
+                    operators.Push(new Operator(OperatorType.LB));
                 else if (opt.Type == OperatorType.RB) //右括号
                 {
-                    while (low.Count > 0)
-                        if (low.Peek().Type != OperatorType.LB)
-                            temp.Push(low.Pop());
+                    while (operators.Count > 0)
+                        if (operators.Peek().Type != OperatorType.LB)
+                            temp.Push(operators.Pop());
                         else
                         {
-                            low.Pop();
+                            operators.Pop();
                             break;
                         }
                     // A closing bracket ends an operand, so a "-" straight after it is binary.
-                    compare = false;
+                    afterOperator = false;
                 }
                 else
                 {
-                    if (low.Count == 0 || low.Peek().Type == OperatorType.LB)
+                    if (operators.Count == 0 || operators.Peek().Type == OperatorType.LB)
                     {
-                        low.Push(opt);
+                        operators.Push(opt);
                         continue;
                     }
                     //比较；前缀运算符还没有操作数，不能让栈顶同级的前缀运算符先出栈
-                    if (opt.CompareTo(low.Peek()) > 0 || opt.Type is OperatorType.PS or OperatorType.NS or OperatorType.NOT or OperatorType.INV)//比栈顶运算符高
+                    if (opt.CompareTo(operators.Peek()) > 0 || opt.Type is OperatorType.PS or OperatorType.NS or OperatorType.NOT or OperatorType.INV)//比栈顶运算符高
                     {
-                        low.Push(opt);
+                        operators.Push(opt);
                         continue;
                     }
                     else
                     {
-                        while (opt.CompareTo(low.Peek()) <= 0 && low.Peek().Type != OperatorType.LB)
+                        while (opt.CompareTo(operators.Peek()) <= 0 && operators.Peek().Type != OperatorType.LB)
                         {
-                            temp.Push(low.Pop());
-                            if (low.Count == 0)
+                            temp.Push(operators.Pop());
+                            if (operators.Count == 0)
                                 break;
                         }
-                        low.Push(opt);
+                        operators.Push(opt);
                         continue;
                     }
                 }
@@ -308,11 +308,11 @@ public class ExpParser
             else //数字
             {
                 temp.Push(seg);
-                compare = false;
+                afterOperator = false;
             }
         }
-        while (low.Count > 0)  //符号栈不为空
-            temp.Push(low.Pop());
+        while (operators.Count > 0)  //符号栈不为空
+            temp.Push(operators.Pop());
 
         // Reverses temp so that iterating syntax walks the postfix sequence from its first token.
         while (temp.Count > 0)
@@ -335,22 +335,22 @@ public class ExpParser
         Stack<string> stack = new Stack<string>();
         string right = "";
         string left = "";
-        double num = 0;
-        double num2 = 0;
+        double rightNum = 0;
+        double leftNum = 0;
         double[] paras = null;
         // The first switch pops and checks the operands. The second switch computes the result.
-        // num, num2, left, right and paras keep their values between the two switches and across
-        // iterations.
-        foreach (var tmp in syntax)
+        // rightNum, leftNum, left, right and paras keep their values between the two switches and
+        // across iterations.
+        foreach (var token in syntax)
         {
             //取值
-            if (tmp is string)
+            if (token is string)
             {
-                stack.Push((string)tmp);
+                stack.Push((string)token);
             }
             else
             {
-                Operator opt = (Operator)tmp;
+                Operator opt = (Operator)token;
                 switch (opt.Type)
                 {
                     case OperatorType.FIX:
@@ -373,9 +373,9 @@ public class ExpParser
                         {
                             right = stack.Pop();
                             left = stack.Pop();
-                            // The right operand is popped first, so num holds the right side and
-                            // num2 the left. For "8-3", num2 is 8 and num is 3.
-                            if (!double.TryParse(right.ToString(), out num) || !double.TryParse(left.ToString(), out num2))
+                            // The right operand is popped first. For "8-3", leftNum is 8 and
+                            // rightNum is 3.
+                            if (!double.TryParse(right, out rightNum) || !double.TryParse(left, out leftNum))
                             {
                                 throw new Exception("Operands must all be numbers");
                             }
@@ -417,8 +417,8 @@ public class ExpParser
                     case OperatorType.ET:
                     case OperatorType.UT:
                         {
-                            right = (stack.Pop()).ToLower();
-                            left = (stack.Pop()).ToLower();
+                            right = stack.Pop().ToLower();
+                            left = stack.Pop().ToLower();
                             if (right == "1" || right == "true")
                             {
                                 right = "1";
@@ -460,7 +460,7 @@ public class ExpParser
                     case OperatorType.ABS:
                         {
                             right = stack.Pop();
-                            if (!double.TryParse(right.ToString(), out num))
+                            if (!double.TryParse(right, out rightNum))
                             {
                                 throw new Exception("Operands must all be numbers");
                             }
@@ -468,7 +468,7 @@ public class ExpParser
                         }
                     case OperatorType.NOT:
                         {
-                            right = (stack.Pop()).ToLower();
+                            right = stack.Pop().ToLower();
                             if (right == "1" || right == "true")
                             {
                                 right = "1";
@@ -509,49 +509,49 @@ public class ExpParser
                     default:
                         break;
                 }
-                switch (((Operator)tmp).Type)
+                switch (opt.Type)
                 {
                     // FIX means "x f n": the left operand formatted with n decimal places.
                     // "3.14159f2" gives "3.14".
-                    case OperatorType.FIX: stack.Push(num2.ToString("F" + num)); break; //保留f位小数
-                    case OperatorType.POW: stack.Push(Math.Pow(num2, num).ToString()); break; //二进制数
+                    case OperatorType.FIX: stack.Push(leftNum.ToString("F" + rightNum)); break; //保留f位小数
+                    case OperatorType.POW: stack.Push(Math.Pow(leftNum, rightNum).ToString()); break; //二进制数
                     // SCI means "a e b", which is a*10^b. "2e3" gives "2000".
-                    case OperatorType.SCI: stack.Push((num2 * Math.Pow(10, num)).ToString()); break; //科学计数法
-                    case OperatorType.MUL: stack.Push((num2 * num).ToString()); break;
-                    case OperatorType.DIV: stack.Push((num2 / num).ToString()); break;
-                    case OperatorType.MOD: stack.Push((num2 % num).ToString()); break;
-                    case OperatorType.ADD: stack.Push((num2 + num).ToString()); break;
-                    case OperatorType.SUB: stack.Push((num2 - num).ToString()); break;
-                    case OperatorType.LT: stack.Push(num2 < num ? "1" : "0"); break; //是否小于
-                    case OperatorType.GT: stack.Push(num2 > num ? "1" : "0"); break; //是否大于
-                    case OperatorType.LE: stack.Push(num2 <= num ? "1" : "0"); break; //是否小于等于
-                    case OperatorType.GE: stack.Push(num2 >= num ? "1" : "0"); break; //是否大于等于
+                    case OperatorType.SCI: stack.Push((leftNum * Math.Pow(10, rightNum)).ToString()); break; //科学计数法
+                    case OperatorType.MUL: stack.Push((leftNum * rightNum).ToString()); break;
+                    case OperatorType.DIV: stack.Push((leftNum / rightNum).ToString()); break;
+                    case OperatorType.MOD: stack.Push((leftNum % rightNum).ToString()); break;
+                    case OperatorType.ADD: stack.Push((leftNum + rightNum).ToString()); break;
+                    case OperatorType.SUB: stack.Push((leftNum - rightNum).ToString()); break;
+                    case OperatorType.LT: stack.Push(leftNum < rightNum ? "1" : "0"); break; //是否小于
+                    case OperatorType.GT: stack.Push(leftNum > rightNum ? "1" : "0"); break; //是否大于
+                    case OperatorType.LE: stack.Push(leftNum <= rightNum ? "1" : "0"); break; //是否小于等于
+                    case OperatorType.GE: stack.Push(leftNum >= rightNum ? "1" : "0"); break; //是否大于等于
                     // Bitwise operators truncate both operands to 32-bit int first, so fractional
                     // parts and higher bits are lost.
-                    case OperatorType.BAND: stack.Push(((int)num2 & (int)num).ToString()); break; //按位与
-                    case OperatorType.BOR: stack.Push(((int)num2 | (int)num).ToString()); break; //按位或
-                    case OperatorType.XOR: stack.Push(((int)num2 ^ (int)num).ToString()); break; //按位异或
-                    case OperatorType.SL: stack.Push(((int)num2 << (int)num).ToString()); break; //左移
-                    case OperatorType.SR: stack.Push(((int)num2 >> (int)num).ToString()); break; //右移
+                    case OperatorType.BAND: stack.Push(((int)leftNum & (int)rightNum).ToString()); break; //按位与
+                    case OperatorType.BOR: stack.Push(((int)leftNum | (int)rightNum).ToString()); break; //按位或
+                    case OperatorType.XOR: stack.Push(((int)leftNum ^ (int)rightNum).ToString()); break; //按位异或
+                    case OperatorType.SL: stack.Push(((int)leftNum << (int)rightNum).ToString()); break; //左移
+                    case OperatorType.SR: stack.Push(((int)leftNum >> (int)rightNum).ToString()); break; //右移
                     case OperatorType.AND: stack.Push(right == "1" && left == "1" ? "1" : "0"); break;
                     case OperatorType.OR: stack.Push((right == "1" || left == "1") ? "1" : "0"); break;
                     case OperatorType.ET: stack.Push((right == left) ? "1" : "0"); break; //是否等于
                     case OperatorType.UT: stack.Push((right != left) ? "1" : "0"); break; //是否不等于
                     case OperatorType.COM: stack.Push(left + "," + right); break; //逗号
-                    case OperatorType.PS: stack.Push(num.ToString()); break;
-                    case OperatorType.NS: stack.Push((-num).ToString()); break;
-                    case OperatorType.TAN: stack.Push(Math.Tan(num).ToString()); break; //Tan
-                    case OperatorType.ATAN: stack.Push(Math.Atan(num).ToString()); break; //ArcTan
-                    case OperatorType.SIN: stack.Push(Math.Sin(num).ToString()); break; //Sin
-                    case OperatorType.ASIN: stack.Push(Math.Asin(num).ToString()); break; //ArcSin
-                    case OperatorType.COS: stack.Push(Math.Cos(num).ToString()); break; //Cos
-                    case OperatorType.ACOS: stack.Push(Math.Acos(num).ToString()); break; //ArcCos
-                    case OperatorType.SQRT: stack.Push(Math.Sqrt(num).ToString()); break; //开根号
-                    case OperatorType.LG: stack.Push(Math.Log10(num).ToString()); break; //LG
-                    case OperatorType.LN: stack.Push(Math.Log(num).ToString()); break; //LN
-                    case OperatorType.ABS: stack.Push(Math.Abs(num).ToString()); break; //绝对值
+                    case OperatorType.PS: stack.Push(rightNum.ToString()); break;
+                    case OperatorType.NS: stack.Push((-rightNum).ToString()); break;
+                    case OperatorType.TAN: stack.Push(Math.Tan(rightNum).ToString()); break; //Tan
+                    case OperatorType.ATAN: stack.Push(Math.Atan(rightNum).ToString()); break; //ArcTan
+                    case OperatorType.SIN: stack.Push(Math.Sin(rightNum).ToString()); break; //Sin
+                    case OperatorType.ASIN: stack.Push(Math.Asin(rightNum).ToString()); break; //ArcSin
+                    case OperatorType.COS: stack.Push(Math.Cos(rightNum).ToString()); break; //Cos
+                    case OperatorType.ACOS: stack.Push(Math.Acos(rightNum).ToString()); break; //ArcCos
+                    case OperatorType.SQRT: stack.Push(Math.Sqrt(rightNum).ToString()); break; //开根号
+                    case OperatorType.LG: stack.Push(Math.Log10(rightNum).ToString()); break; //LG
+                    case OperatorType.LN: stack.Push(Math.Log(rightNum).ToString()); break; //LN
+                    case OperatorType.ABS: stack.Push(Math.Abs(rightNum).ToString()); break; //绝对值
                     case OperatorType.NOT: stack.Push(right == "1" ? "0" : "1"); break; //取反
-                    case OperatorType.INV: stack.Push((~(int)num).ToString()); break; //按位取反
+                    case OperatorType.INV: stack.Push((~(int)rightNum).ToString()); break; //按位取反
                     case OperatorType.MIN: //最小值
                         {
                             if (paras == null)
@@ -619,7 +619,7 @@ public class ExpParser
                         int left1Count = (64 - (int)paras[1] - 1);
                         ulong left1 = bitResult << left1Count;
                         int right0Count = left1Count + (int)paras[2];
-                        ulong bitValue = (ulong)(left1 >> right0Count);
+                        ulong bitValue = left1 >> right0Count;
 
                         stack.Push(bitValue.ToString());
                         break;
@@ -674,15 +674,15 @@ class Operator : IComparable
     }
 
     //比较 注意类型转换是从高到低
-    public Operator(string opt, bool two)
+    public Operator(string opt, bool binary)
     {
         switch (opt)
         {
             case "(": Type = OperatorType.LB; break;
             case ")": Type = OperatorType.RB; break;
             case "!": Type = OperatorType.NOT; break; //非
-            case "+": Type = two ? OperatorType.ADD : OperatorType.PS; break;
-            case "-": Type = two ? OperatorType.SUB : OperatorType.NS; break;
+            case "+": Type = binary ? OperatorType.ADD : OperatorType.PS; break;
+            case "-": Type = binary ? OperatorType.SUB : OperatorType.NS; break;
             case "~": Type = OperatorType.INV; break; //按位 取反
             case "tan": Type = OperatorType.TAN; break; //Tan
             case "atan": Type = OperatorType.ATAN; break; //ArcTan

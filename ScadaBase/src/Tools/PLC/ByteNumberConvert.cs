@@ -552,18 +552,18 @@ namespace ScadaBase.Tools.PLC
         {
             // Both settings are expected as "name-length", e.g. "DB-16". A missing dash, or a
             // length that is not numeric, makes the indexing or int.Parse below throw.
-            string v1 = factor.GetMore<string>("storageFormat", "");
-            string v2 = factor.GetMore<string>("channelType", "");
+            string storageSetting = factor.GetMore<string>("storageFormat", "");
+            string channelSetting = factor.GetMore<string>("channelType", "");
             StartAddr = factor.GetMore<int>("startAddr", 0);
             BitAddr = factor.GetMore<int>("bitAddr", 0);
             ReadWrite = factor.GetMore<string>("readWrite", "");
-            string[] v1s = v1.Split('-');
-            string[] v2s = v2.Split('-');
-            StorageFormat = v1s[0];
-            ChannelType = v2s[0];
-            int len1 = int.Parse(v1s[1]);
-            int len2 = int.Parse(v2s[1]);
-            if (len2 <= len1)// 一个地址的BIT类型 或者 上连类型长度<=储存区长度
+            string[] storageParts = storageSetting.Split('-');
+            string[] channelParts = channelSetting.Split('-');
+            StorageFormat = storageParts[0];
+            ChannelType = channelParts[0];
+            int storageLength = int.Parse(storageParts[1]);
+            int channelLength = int.Parse(channelParts[1]);
+            if (channelLength <= storageLength)// 一个地址的BIT类型 或者 上连类型长度<=储存区长度
             {
                 AddrLength = 1;
             }
@@ -572,7 +572,7 @@ namespace ScadaBase.Tools.PLC
                // The number of storage units the channel value spans. For example, a 32-bit
                // channel over 16-bit storage gives 2. Integer division truncates lengths that are
                // not multiples.
-               AddrLength = len2 / len1;
+               AddrLength = channelLength / storageLength;
             }
         }
         /// <summary>
