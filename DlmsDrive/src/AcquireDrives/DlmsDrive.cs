@@ -149,7 +149,7 @@ namespace AcquireDrives
                     }
                     else
                     {
-                        Logger?.Detail(CurrentDevice.Config.Name, AcquireAction.Acquire, DataFlowDir.Receive, false, $"SNRM error");
+                        Logger?.Detail(CurrentDevice.Config.Name, AcquireAction.Acquire, DataFlowDir.Receive, false, "SNRM error");
                         CurrentDevice.State = DeviceState.Communication;
                         CycleCompleted(true);
                     }
@@ -185,7 +185,7 @@ namespace AcquireDrives
                 }
                 else
                 {
-                    Logger?.Detail(CurrentDevice.Config.Name, AcquireAction.Acquire, DataFlowDir.Receive, false, $"SNRM error");
+                    Logger?.Detail(CurrentDevice.Config.Name, AcquireAction.Acquire, DataFlowDir.Receive, false, "SNRM error");
                     CurrentDevice.State = DeviceState.Communication;
                     CycleCompleted(true);
                 }

@@ -147,8 +147,8 @@ namespace AcquireDrives
         public override void Control(int factorIndex, string value, Action<ControlResult> response)
         {
             Factor factor = this.CurrentDevice.Factors[factorIndex];
-            var addr = (int)factor.Config.GetMore("addr", 0);
-            var dataType = (string)factor.Config.GetMore("dataType", "floatValue");
+            var addr = factor.Config.GetMore("addr", 0);
+            var dataType = factor.Config.GetMore("dataType", "floatValue");
             
             if (dataType == "singlePoint")
             {
@@ -517,7 +517,7 @@ namespace AcquireDrives
             {
                 var factorIndex = AddrIndexDict[addr];
                 var factor = this.CurrentDevice.Factors[factorIndex];
-                var dataType = (string)factor.Config.GetMore("dataType", "floatValue");
+                var dataType = factor.Config.GetMore("dataType", "floatValue");
                 if (dataType == "normalizeValueUnsigned" || dataType == "integerValueUnsigned")
                 {
                     // Unsigned types reinterpret the signed 16-bit bits, for example -1 becomes

@@ -186,7 +186,7 @@ namespace DlmsDrive.Tools
             // Skipping assumes one-byte lengths; a long-form length would be misread.
             while (aareData[index] != 0xa2) 
             {
-                int len = (int)aareData[index + 1];
+                int len = aareData[index + 1];
                 index += len + 2;
             }
 
@@ -204,7 +204,7 @@ namespace DlmsDrive.Tools
             // The search continues from the result element toward the diagnostic tag.
             while (aareData[index] != 0xa3)
             {
-                int len = (int)aareData[index + 1];
+                int len = aareData[index + 1];
                 index += len + 2;
             }
 
@@ -417,7 +417,7 @@ namespace DlmsDrive.Tools
             byte type = data[pointer++];
             if (type == 1)
             {//数组
-                int childCount = (int)data[pointer++];
+                int childCount = data[pointer++];
                 for (int i = 0; i < childCount; i++)
                 {
                     ParseData(data, dict, string.IsNullOrEmpty(parentKey) ? i.ToString() : parentKey + "." + i.ToString(), ref pointer);
@@ -425,7 +425,7 @@ namespace DlmsDrive.Tools
             }
             else if (type == 2)
             {//结构体
-                int childCount = (int)data[pointer++];
+                int childCount = data[pointer++];
                 for (int i = 0; i < childCount; i++)
                 {
                     ParseData(data, dict, string.IsNullOrEmpty(parentKey) ? i.ToString() : parentKey + "." + i.ToString(), ref pointer);
@@ -441,7 +441,7 @@ namespace DlmsDrive.Tools
             {//int32
                 // Big-endian two's complement; the shifts wrap into the sign bit as int
                 // arithmetic.
-                int value = (int)(data[pointer] << 24) + (int)(data[pointer + 1] << 16) + (int)(data[pointer + 2] << 8) + (int)(data[pointer + 3]);
+                int value = (data[pointer] << 24) + (data[pointer + 1] << 16) + (data[pointer + 2] << 8) + data[pointer + 3];
                 pointer += 4;
                 dict.Add(parentKey, value.ToString());
             }

@@ -14,7 +14,7 @@ namespace Iec104Drive.Tools
         /// </summary>
         public static byte[] GetAsdu(ushort slaveAddr, TypeIdentity typeId, bool successive, byte num, TransferReason reason, byte[] data)
         {
-            byte[] addrBytes = BitConverter.GetBytes((ushort)slaveAddr);
+            byte[] addrBytes = BitConverter.GetBytes(slaveAddr);
             byte[] ret = new byte[6 + data.Length];
             ret[0] = (byte)typeId;
             // num must stay below 128; a larger count would spill into the SQ bit.

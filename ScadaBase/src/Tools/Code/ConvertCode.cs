@@ -76,7 +76,7 @@ public static class ConvertCode
     {
         int hex = 0;
         int n = 1;
-        while ((int)num > 0)
+        while (num > 0)
         {
             hex += num % 10 * n;
             num /= 10;

@@ -41,13 +41,10 @@ namespace ScadaBase.Tools.PLC
                 case "INT1032":
                 case "INT2301":
                 case "INT3210":
-                    {
-                        // Each letter pair in the type name gives the significance of the wire
-                        // bytes, 3 being most significant. INT0123 means the first byte is most
-                        // significant, big-endian.
-                        int value = ToInt32(recv, byteStart, channelType);
-                        result = value.ToString();
-                    }
+                    // Each letter pair in the type name gives the significance of the wire
+                    // bytes, 3 being most significant. INT0123 means the first byte is most
+                    // significant, big-endian.
+                    result = ToInt32(recv, byteStart, channelType).ToString();
                     break;
                 case "FLOAT0123":
                 case "FLOAT1032":
@@ -65,25 +62,16 @@ namespace ScadaBase.Tools.PLC
                     result = recv[byteStart].ToString();
                     break;
                 case "BCD8":
-                    {
-                        // BCD reads each nibble as one decimal digit, so one byte holds 0..99, two
-                        // hold 0..9999 and four hold 0..99999999. These limits match the checks in
-                        // Validator.IsNumber.
-                        int value = ConvertCode.HexToDec(recv, byteStart, 1);
-                        result = value.ToString();
-                    }
+                    // BCD reads each nibble as one decimal digit, so one byte holds 0..99, two
+                    // hold 0..9999 and four hold 0..99999999. These limits match the checks in
+                    // Validator.IsNumber.
+                    result = ConvertCode.HexToDec(recv, byteStart, 1).ToString();
                     break;
                 case "BCD16":
-                    {
-                        int value = ConvertCode.HexToDec(recv, byteStart, 2);
-                        result = value.ToString();
-                    }
+                    result = ConvertCode.HexToDec(recv, byteStart, 2).ToString();
                     break;
                 case "BCD32":
-                    {
-                        int value = ConvertCode.HexToDec(recv, byteStart, 4);
-                        result = value.ToString();
-                    }
+                    result = ConvertCode.HexToDec(recv, byteStart, 4).ToString();
                     break;
                 case "BIT":
                     // Bits are counted from the most significant bit of the first byte. Positions
