@@ -192,7 +192,7 @@ public abstract class AlarmStoreBase
     {
         // The offset is in milliseconds from year 1 to the epoch, and one millisecond is 10000
         // ticks. It is the inverse of TicksToTimestamp.
-        return (timestamp + 62135625600000) * 10000;
+        return (timestamp + 62135625600000) * TimeSpan.TicksPerMillisecond;
     }
 
     /// <summary>
@@ -203,7 +203,7 @@ public abstract class AlarmStoreBase
     /// <returns></returns>
     protected long TicksToTimestamp(long ticks)
     {
-        return ticks / 10000 - 62135625600000;
+        return ticks / TimeSpan.TicksPerMillisecond - 62135625600000;
     }
 
     #endregion Util
