@@ -40,26 +40,19 @@ namespace ScadaBase.Tools
 
         public static void SetContent(string path, List<string> lines, Encoding? encoding = null)
         {
-            try
+            Encoding fileEncoding = Encoding.UTF8;
+            if (encoding != null)
             {
-                Encoding fileEncoding = Encoding.UTF8;
-                if (encoding != null)
-                {
-                    fileEncoding = encoding;
-                }
+                fileEncoding = encoding;
+            }
 
-                // Overwrites the file; an error is passed on to the caller.
-                using StreamWriter writer = new StreamWriter(path, false, fileEncoding);
-                foreach (string line in lines)
-                {
-                    writer.WriteLine(line);
-                }
-                writer.Close();
-            }
-            catch
+            // Overwrites the file; an error is passed on to the caller.
+            using StreamWriter writer = new StreamWriter(path, false, fileEncoding);
+            foreach (string line in lines)
             {
-                throw;
+                writer.WriteLine(line);
             }
+            writer.Close();
         }
 
         private static Encoding GetFileEncoding(string path)
